@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using BepInEx.Logging;
+using UltraVox.Host;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace UltraVox.Tests
+{
+    // The plug-in loads once per process, as the loader loads it; every test shares it.
+    public sealed class PluginFixture : ILogListener
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "UltraVox.Tests", Guid.NewGuid().ToString("N"));
+        public readonly List<string> Lines = new List<string>();
+        public readonly string OldCache;
+
+        public PluginFixture()
+        {
+            Paths.BepInExRootPath = Root;
+            // Set in the file before loading, so every test reads the voice events.
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(ConfigFile, "[Testing]\nLogVoiceEvents = true\n");
+            OldCache = Path.Combine(Paths.CachePath, "UltraVox", "another build");
+            Directory.CreateDirectory(OldCache);
+            BepInEx.Logging.Logger.Listeners.Add(this);
+            Application.logMessageReceived += (message, stack, type) => Add(type + ": " + message);
+            Program.LoadPlugin();
+        }
+
+        public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+
+        public void LogEvent(object sender, LogEventArgs e)
+        {
+            if (e.Source == Plugin.Log)
+                Add(e.Level + ": " + e.Data);
+        }
+
+        void Add(string line)
+        {
+            lock (Lines)
+                Lines.Add(line);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    [CollectionDefinition("Plugin")]
+    public class PluginCollection : ICollectionFixture<PluginFixture>
+    {
+    }
+
+    // Each test loads a level, builds what it needs and reads the log as a bug report would.
+    [Collection("Plugin")]
+    public abstract class PluginTest
+    {
+        protected readonly PluginFixture Fixture;
+
+        protected PluginTest(PluginFixture fixture)
+        {
+            Fixture = fixture;
+            Plugin.LogVoiceEvents.Value = true;
+        }
+
+        protected void Level(string scene)
+        {
+            Program.LoadLevel(scene);
+            lock (Fixture.Lines)
+                Fixture.Lines.Clear();
+        }
+
+        protected List<string> Lines(string part)
+        {
+            lock (Fixture.Lines)
+                return Fixture.Lines.Where(l => l.Contains(part)).ToList();
+        }
+
+        protected static EnemyIdentifier Spawn(EnemyType type, float distance = 30f)
+        {
+            return Program.Spawn(type, new Vector3(0f, 0f, distance));
+        }
+    }
+}
