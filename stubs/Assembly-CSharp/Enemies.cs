@@ -173,9 +173,6 @@ public class Turret : MonoBehaviour
 
     private void Update()
     {
-        // The Enemy may have been added after the turret.
-        if (mach == null)
-            mach = GetComponent<Enemy>();
     }
 
     public void LodgeFoot()

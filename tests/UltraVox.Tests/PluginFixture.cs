@@ -68,8 +68,10 @@ namespace UltraVox.Tests
             Plugin.LogVoiceEvents.Value = true;
         }
 
+        // The last test's lines and their quiet gaps run out first.
         protected void Level(string scene)
         {
+            Engine.Run(5f);
             Program.LoadLevel(scene);
             lock (Fixture.Lines)
                 Fixture.Lines.Clear();
