@@ -6,19 +6,17 @@ using BepInEx.Logging;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+    [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public class PluginInfo
@@ -33,11 +31,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var metadata = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            if (metadata == null)
-                throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
             Info = new PluginInfo { Location = GetType().Assembly.Location, Metadata = metadata };
             Logger = Logging.Logger.CreateLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"));
         }
 
         protected PluginInfo Info { get; }
@@ -47,14 +43,8 @@ namespace BepInEx
 
     public static class Paths
     {
-        static string root;
-
         /// <summary>Set by the host; defaults to ./BepInEx under the current directory.</summary>
-        public static string BepInExRootPath
-        {
-            get { return root ?? Path.GetFullPath("BepInEx"); }
-            set { root = value == null ? null : Path.GetFullPath(value); }
-        }
+        public static string BepInExRootPath { get; set; } = Path.GetFullPath("BepInEx");
 
         public static string ConfigPath { get { return Path.Combine(BepInExRootPath, "config"); } }
         public static string CachePath { get { return Path.Combine(BepInExRootPath, "cache"); } }
