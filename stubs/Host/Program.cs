@@ -22,8 +22,8 @@ namespace UltraVox.Host
             var enemies = new List<EnemyIdentifier>();
             foreach (string name in args.Skip(1))
             {
-                if (Enum.TryParse(name, out EnemyType type))
-                    enemies.Add(Spawn(type, new Vector3(0f, 0f, 30f)));
+                if (Enum.IsDefined(typeof(EnemyType), name))
+                    enemies.Add(Spawn((EnemyType)Enum.Parse(typeof(EnemyType), name), new Vector3(0f, 0f, 30f)));
                 else
                     Console.WriteLine($"'{name}' is not an enemy type; skipped");
             }
