@@ -6,6 +6,7 @@ using BepInEx;
 using BepInEx.Logging;
 using UltraVox.Host;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -68,9 +69,10 @@ namespace UltraVox.Tests
             Plugin.LogVoiceEvents.Value = true;
         }
 
-        // The last test's lines and their quiet gaps run out first.
+        // The last test's level goes first, and its lines and their quiet gaps run out.
         protected void Level(string scene)
         {
+            SceneManager.LoadScene("Between tests");
             Engine.Run(5f);
             Program.LoadLevel(scene);
             lock (Fixture.Lines)

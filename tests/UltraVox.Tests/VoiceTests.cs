@@ -23,8 +23,7 @@ namespace UltraVox.Tests
         // The enemy's voice events after its set-up, joined by "|".
         string Said(EnemyIdentifier e) => string.Join("|", Lines($"#{e.GetInstanceID()} ").Skip(1).Select(l => l.Split($"#{e.GetInstanceID()} ")[1]));
 
-        // The level's inactive enemies get their voices loaded with the scene; 2 s on, the quiet
-        // gap of a line the last level's enemies began while Level ran is over too.
+        // The level's inactive enemies get their voices loaded with the scene, in the 2 s that follow.
         void VoicedLevel()
         {
             Level("Level 1-1");
@@ -181,23 +180,15 @@ namespace UltraVox.Tests
         [Fact]
         public void AClipThatFailsToLoadIsLoggedAndNeverPlayed()
         {
-            string bad = Path.Combine(Cache, "Placeholder2", "Spawn_1.wav");
+            string bad = Path.Combine(Path.GetDirectoryName(Cache), "Mannequin", "Placeholder", "Spawn_1.wav");
             Directory.CreateDirectory(Path.GetDirectoryName(bad));
             File.WriteAllText(bad, "not a wave");
             VoicedLevel();
-            try
-            {
-                Actor.Value = "Placeholder2";
-                var filth = Spawn(EnemyType.Filth);
-                Engine.Run(3.5f);
-                Assert.Single(Lines("Warning: Could not load Filth/Placeholder2/Spawn_1.wav: Failed to decode audio: not a WAV file"));
-                Assert.Single(Lines("Info: Loaded 5 voice lines for Filth"));
-                Assert.Equal("Spawn: skipped: line still loading (gave up after 3 s)", Said(filth));
-            }
-            finally
-            {
-                Actor.Value = "Placeholder";
-            }
+            var mannequin = Spawn(EnemyType.Mannequin);
+            Engine.Run(3.5f);
+            Assert.Single(Lines("Warning: Could not load Mannequin/Placeholder/Spawn_1.wav: Failed to decode audio: not a WAV file"));
+            Assert.Single(Lines("Info: Loaded 2 voice lines for Mannequin"));
+            Assert.Equal("Spawn: skipped: line still loading (gave up after 3 s)", Said(mannequin));
         }
     }
 }
