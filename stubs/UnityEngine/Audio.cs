@@ -7,17 +7,13 @@ namespace UnityEngine
 {
     public enum AudioType
     {
-        UNKNOWN,
         WAV,
-        OGGVORBIS,
-        MPEG
+        OGGVORBIS
     }
 
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     public class AudioClip : Object
@@ -73,10 +69,8 @@ namespace UnityEngine.Networking
     {
         public enum Result
         {
-            InProgress,
             Success,
             ConnectionError,
-            ProtocolError,
             DataProcessingError
         }
 

@@ -260,7 +260,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -333,8 +332,7 @@ namespace UnityEngine.SceneManagement
 
     public enum LoadSceneMode
     {
-        Single,
-        Additive
+        Single
     }
 
     public static class SceneManager

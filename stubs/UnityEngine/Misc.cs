@@ -16,9 +16,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 up => new Vector3(0f, 1f, 0f);
-
         public static Vector3 operator +(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

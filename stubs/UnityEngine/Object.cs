@@ -77,11 +77,6 @@ namespace UnityEngine
         {
             return id;
         }
-
-        public override string ToString()
-        {
-            return name + " (" + GetType().Name + ")";
-        }
     }
 
     public sealed class GameObject : Object
@@ -157,11 +152,6 @@ namespace UnityEngine
             return components.OfType<T>().FirstOrDefault();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return components.FirstOrDefault(type.IsInstanceOfType);
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
@@ -229,11 +219,6 @@ namespace UnityEngine
             return gameObject.GetComponent<T>();
         }
 
-        public Component GetComponent(Type type)
-        {
-            return gameObject.GetComponent(type);
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             return gameObject.TryGetComponent(out component);
@@ -291,20 +276,14 @@ namespace UnityEngine
             coroutine.Advance();
             return coroutine;
         }
-
-        public void StopAllCoroutines()
-        {
-            foreach (Coroutine c in Engine.coroutines.Where(c => c.owner == this))
-                c.done = true;
-        }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         Transform parentTransform;
 
-        public Vector3 localPosition { get; set; }
+        Vector3 localPosition;
         public Vector3 up { get; set; } = new Vector3(0f, 1f, 0f);
 
         public Vector3 position
@@ -320,7 +299,6 @@ namespace UnityEngine
         }
 
         public Transform root => parent != null ? parent.root : this;
-        public int childCount => children.Count;
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -330,11 +308,6 @@ namespace UnityEngine
             p?.children.Add(this);
             if (worldPositionStays)
                 position = world;
-        }
-
-        public Transform GetChild(int index)
-        {
-            return children[index];
         }
 
         public Transform Find(string n)
@@ -347,11 +320,6 @@ namespace UnityEngine
                     return null;
             }
             return found;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return children.ToList().GetEnumerator();
         }
     }
 }
