@@ -21,7 +21,8 @@ namespace UnityEngine
 
         internal static IEnumerable<GameObject> Live()
         {
-            return objects.Where(go => !go.destroyed).ToList();
+            // A copy: messages may create or destroy objects while it is walked.
+            return objects.ToList();
         }
 
         // One frame of `seconds` real time: scene loaded, Start, Update, coroutines, LateUpdate, destroys.
@@ -39,16 +40,12 @@ namespace UnityEngine
                     b.started = true;
                     Send(b, "Start");
                 }
-            foreach (MonoBehaviour b in Running().Where(b => b.started).ToList())
-                if (b.isActiveAndEnabled)
-                    Send(b, "Update");
+            SendToStarted("Update");
             foreach (Coroutine c in coroutines.ToList())
                 if (!c.done && c.Ready())
                     c.Advance();
             coroutines.RemoveAll(c => c.done || !c.owner.gameObject.activeInHierarchy);
-            foreach (MonoBehaviour b in Running().Where(b => b.started).ToList())
-                if (b.isActiveAndEnabled)
-                    Send(b, "LateUpdate");
+            SendToStarted("LateUpdate");
             foreach (var due in doomed.Where(d => d.Value <= Time.time).ToList())
             {
                 doomed.Remove(due);
@@ -60,6 +57,13 @@ namespace UnityEngine
         {
             for (int i = 0; i < Math.Round(seconds / Step); i++)
                 Frame();
+        }
+
+        static void SendToStarted(string message)
+        {
+            foreach (MonoBehaviour b in Running().Where(b => b.started).ToList())
+                if (b.isActiveAndEnabled)
+                    Send(b, message);
         }
 
         static IEnumerable<MonoBehaviour> Running()
