@@ -105,6 +105,7 @@ namespace UltraVox
         {
             eid = owner; enemyName = name;
             speaking = null;
+            foreach (var entry in ducked) if (entry.Key != null) entry.Key.volume = entry.Value;
             ducked.Clear();     // end any duck underway
             chatterOff = false;
             silentReason = owner != null ? SilentReason(owner) : null; // a stand-in never speaks
