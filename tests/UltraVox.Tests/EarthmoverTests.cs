@@ -10,14 +10,6 @@ namespace UltraVox.Tests
         {
         }
 
-        static T Make<T>(string name, string parent = null) where T : Component
-        {
-            var go = new GameObject(name);
-            if (parent != null)
-                go.transform.SetParent(new GameObject(parent).transform, false);
-            return go.AddComponent<T>();
-        }
-
         static void Act(params string[] names)
         {
             foreach (string n in names)
@@ -37,8 +29,6 @@ namespace UltraVox.Tests
             Engine.Run(1f);
         }
 
-        string Played() => string.Join(" ", Lines(": played Centaur/").Select(l => l.Substring(l.LastIndexOf('/') + 1).Split('_')[0]));
-
         [Fact]
         public void CentaurFullTurnsDownTheScreechAndSaysDetectedASecondLater()
         {
@@ -47,9 +37,9 @@ namespace UltraVox.Tests
             spotted.volume = 0.8f;
             Act("Centaur Full");
             Engine.Run(0.9f);
-            Assert.Equal("", Played());
+            Assert.Equal("", Played("Centaur"));
             Engine.Run(0.2f);
-            Assert.Equal("Detected", Played());
+            Assert.Equal("Detected", Played("Centaur"));
             Assert.Equal(0.504f, spotted.volume, 3);
         }
 
@@ -59,7 +49,7 @@ namespace UltraVox.Tests
             void All()
             {
                 Act("Centaur Full", "EntryTrigger", "BrainFightTrigger", "EscapeFightStart");
-                Make<ObjectActivator>("Deactivator", "Forcefield").Activate(false);
+                Make<ObjectActivator>("Deactivator", parent: new GameObject("Forcefield").transform).Activate(false);
                 Make<HookPoint>("Switch").SwitchPulled();
                 var brain = Spawn(EnemyType.Centaur);
                 brain.gameObject.name = "Brain";
@@ -72,7 +62,7 @@ namespace UltraVox.Tests
             Engine.Run(10f);
             All();
             Engine.Run(3f);
-            Assert.Equal("InteriorBreach CoreBattle SecurityTeam ShieldDown BloodTanks SelfDestruct SecuritySystem Detected", Played());
+            Assert.Equal("InteriorBreach CoreBattle SecurityTeam ShieldDown BloodTanks SelfDestruct SecuritySystem Detected", Played("Centaur"));
             var at = Lines(": played Centaur/").Select(l => float.Parse(l.Substring(6, l.IndexOf('s') - 6))).ToList();
             Assert.All(at.Skip(1).Zip(at), p => Assert.True(p.First - p.Second >= 0.9f));
             Assert.Equal(0.63f, hurt.volume, 3);
@@ -80,13 +70,13 @@ namespace UltraVox.Tests
             Start74();
             Act("EntryTrigger");
             Engine.Run(0.1f);
-            Assert.Equal("InteriorBreach", Played());
+            Assert.Equal("InteriorBreach", Played("Centaur"));
             Level("Level 7-3");
             Engine.Run(1f);
             All();
             Make<Countdown>("Countdown").ChangeTime(60f);
             Engine.Run(3f);
-            Assert.Equal("", Played());
+            Assert.Equal("", Played("Centaur"));
         }
 
         [Fact]
@@ -97,20 +87,20 @@ namespace UltraVox.Tests
             Engine.Run(0.5f);
             Act("EntryTrigger", "BrainFightTrigger", "EscapeFightStart");
             Engine.Run(4f);
-            Assert.Equal("InteriorBreach CoreBattle Interrupted", Played());
-            Make<ObjectActivator>("Deactivator", "Forcefield").Activate(false);
+            Assert.Equal("InteriorBreach CoreBattle Interrupted", Played("Centaur"));
+            Make<ObjectActivator>("Deactivator", parent: new GameObject("Forcefield").transform).Activate(false);
             Make<HookPoint>("Switch").SwitchPulled();
             Engine.Run(0.5f);
             Make<Countdown>("Countdown").ChangeTime(60f);
-            Assert.EndsWith("ShieldDown Exploding", Played());
+            Assert.EndsWith("ShieldDown Exploding", Played("Centaur"));
             Engine.Run(3f);
-            Assert.EndsWith("ShieldDown Exploding", Played());
+            Assert.EndsWith("ShieldDown Exploding", Played("Centaur"));
             Start74();
             Act("EntryTrigger", "BrainFightTrigger");
             Engine.Run(0.5f);
             Act("CountdownEnd");
             Engine.Run(3f);
-            Assert.Equal("InteriorBreach", Played());
+            Assert.Equal("InteriorBreach", Played("Centaur"));
             Assert.Single(Lines("Stop: the Earthmover explodes"));
         }
     }

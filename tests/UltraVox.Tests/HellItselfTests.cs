@@ -10,15 +10,11 @@ namespace UltraVox.Tests
         {
         }
 
-        static T Make<T>(string name) where T : Component => new GameObject(name).AddComponent<T>();
-
         void Go(string scene)
         {
             Level(scene);
             Engine.Run(1f);
         }
-
-        string Said() => string.Join(" ", Lines(": played HellItself/").Select(l => l.Substring(l.LastIndexOf('/') + 1).Split('_')[0]));
 
         void StartLevel()
         {
@@ -34,7 +30,7 @@ namespace UltraVox.Tests
             Go("Level 1-1");
             StartLevel();
             Engine.Run(1f);
-            Assert.Equal("Door@1-1", Said());
+            Assert.Equal("Door@1-1", Played("HellItself"));
             Assert.Single(Lines("[Door@1-1_1]"));
         }
 
@@ -50,18 +46,18 @@ namespace UltraVox.Tests
             Engine.Run(20.5f);
             Make<FinalDoor>("B").Open();
             Engine.Run(0.1f);
-            Assert.Equal("", Said());
+            Assert.Equal("", Played("HellItself"));
             Go("Level 0-1");
             Spawn(EnemyType.MaliciousFace).Death(false);
             Engine.Run(19.5f);
             Make<FinalDoor>("C").Open();
             Engine.Run(0.1f);
-            Assert.Equal("FinalDoor", Said());
+            Assert.Equal("FinalDoor", Played("HellItself"));
             Go("Level 0-5");
             Spawn(EnemyType.Cerberus).Death(false);
             Make<Door>("Gate").Open();
             Engine.Run(0.1f);
-            Assert.Equal("Gates", Said());
+            Assert.Equal("Gates", Played("HellItself"));
         }
 
         [Fact]
@@ -71,19 +67,19 @@ namespace UltraVox.Tests
             Make<SlowMo>("Landing");
             Make<SlowMo>("Again");
             Engine.Run(0.1f);
-            Assert.Equal("City", Said());
+            Assert.Equal("City", Played("HellItself"));
             Go("Level 8-1");
             var off = Make<MusicChanger>("FakeExitOutsideMusicTrigger");
             off.gameObject.SetActive(false);
             off.Change();
             Make<MusicChanger>("FakeExitOutsideMusicTrigger").Change();
             Engine.Run(0.1f);
-            Assert.Equal("FakeExit", Said());
+            Assert.Equal("FakeExit", Played("HellItself"));
             Go("Level 7-3");
             Make<EnemySpawnRadius>("Tree").SpawnEnemy();
             Make<EnemySpawnRadius>("Tree").SpawnEnemy();
             Engine.Run(0.1f);
-            Assert.Equal("BloodTree", Said());
+            Assert.Equal("BloodTree", Played("HellItself"));
             Assert.Empty(Lines("Subtitle:"));
             Go("Level 8-4");
             var applause = Make<AudioSource>("Applause");
@@ -95,9 +91,9 @@ namespace UltraVox.Tests
             Assert.Equal(0.5f, applause.volume);
             Assert.Equal(0.5f, crowd.volume);
             Engine.Run(1.9f);
-            Assert.Equal("", Said());
+            Assert.Equal("", Played("HellItself"));
             Engine.Run(0.2f);
-            Assert.Equal("CurtainCall", Said());
+            Assert.Equal("CurtainCall", Played("HellItself"));
             Assert.Equal(0.5f, Object.FindObjectsOfType<AudioSource>().Single(s => s.name == "UltraVox Voice").volume);
             Go("Level 1-2");
             StartLevel();
@@ -119,9 +115,9 @@ namespace UltraVox.Tests
                 Time.timeScale = 0f;
                 StartLevel();
                 Engine.Run(4.95f);
-                Assert.Equal("", Said());
+                Assert.Equal("", Played("HellItself"));
                 Engine.Run(0.1f);
-                Assert.Equal("Door@1-1", Said());
+                Assert.Equal("Door@1-1", Played("HellItself"));
                 var shown = SubtitleController.Instance.container.GetComponentsInChildren<Subtitle>();
                 Assert.Equal(1f, Assert.Single(shown).currentAlpha);
                 Engine.Run(0.85f);

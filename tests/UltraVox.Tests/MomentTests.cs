@@ -12,13 +12,6 @@ namespace UltraVox.Tests
 
         int N(string part) => Lines(part).Count;
 
-        static T Make<T>(string name = "x", float z = 0f) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.position = new Vector3(0f, 0f, z);
-            return go.AddComponent<T>();
-        }
-
         static V2 NewV2(bool second = false)
         {
             var v2 = Spawn(EnemyType.V2).gameObject.AddComponent<V2>();

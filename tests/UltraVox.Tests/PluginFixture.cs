@@ -89,5 +89,19 @@ namespace UltraVox.Tests
         {
             return Program.Spawn(type, new Vector3(0f, 0f, distance));
         }
+
+        protected static T Make<T>(string name = "x", float z = 0f, Transform parent = null) where T : Component
+        {
+            var go = new GameObject(name);
+            go.transform.position = new Vector3(0f, 0f, z);
+            go.transform.SetParent(parent, false);
+            return go.AddComponent<T>();
+        }
+
+        // The names of the lines a voice played, in order.
+        protected string Played(string voice)
+        {
+            return string.Join(" ", Lines(": played " + voice + "/").Select(l => l.Substring(l.LastIndexOf('/') + 1).Split('_')[0]));
+        }
     }
 }

@@ -12,12 +12,7 @@ namespace UltraVox.Tests
 
         int Said(string line, string voice = "ShopTerminal") => Lines($"played {voice}/Placeholder/{line}_1.wav").Count;
 
-        static T Part<T>(ShopZone zone, string name) where T : Component
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(zone.transform, false);
-            return go.AddComponent<T>();
-        }
+        static T Part<T>(ShopZone zone, string name) where T : Component => Make<T>(name, parent: zone.transform);
 
         ShopZone Build(string scene, string name, bool category)
         {
