@@ -44,7 +44,7 @@ namespace UnityEngine
             foreach (Coroutine c in coroutines.ToList())
                 if (!c.done && c.Ready())
                     c.Advance();
-            coroutines.RemoveAll(c => c.done || !c.owner.gameObject.activeInHierarchy);
+            coroutines.RemoveAll(c => c.done || c.owner.destroyed || !c.owner.gameObject.activeInHierarchy);
             SendToStarted("LateUpdate");
             foreach (var due in doomed.Where(d => d.Value <= Time.time).ToList())
             {
