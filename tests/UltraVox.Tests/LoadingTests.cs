@@ -1,6 +1,5 @@
 using System.IO;
 using System.Linq;
-using BepInEx;
 using Xunit;
 
 namespace UltraVox.Tests
@@ -14,7 +13,7 @@ namespace UltraVox.Tests
         [Fact]
         public void PluginLoadsWithEveryVoiceAndEveryHook()
         {
-            string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "UltraVox.log"));
+            string log = File.ReadAllText(PluginFixture.LogFile);
             int voices = typeof(Plugin).Assembly.GetManifestResourceNames().Where(n => n.EndsWith("/subtitles.tsv")).Count();
             Assert.Contains($"UltraVox 1.0.0 loaded with voices for {voices} enemies", log);
             Assert.Equal(34, voices);

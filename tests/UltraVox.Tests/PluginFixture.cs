@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Logging;
+using HarmonyLib;
 using UltraVox.Host;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -34,6 +36,12 @@ namespace UltraVox.Tests
         }
 
         public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Guid + ".cfg");
+
+        // The plug-in's own copy of its log, next to its DLL.
+        public static string LogFile => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "UltraVox.log");
+
+        // The plug-in's settings, as its base class holds them.
+        public static ConfigFile Config => Traverse.Create(Plugin.Instance).Property<ConfigFile>("Config").Value;
 
         public void LogEvent(object sender, LogEventArgs e)
         {

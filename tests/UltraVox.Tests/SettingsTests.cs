@@ -2,8 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -35,9 +33,8 @@ namespace UltraVox.Tests
                 Assert.All(names.Split(), k => Assert.Matches($"## .+\n{k} = ", sections[section]));
             Assert.Contains("\nLogVoiceEvents = true", sections["Testing"]);
 
-            var config = Traverse.Create(Plugin.Instance).Property<ConfigFile>("Config").Value;
-            var filthOn = config.Bind("Enemies", "Filth", true, "");
-            var actor = config.Bind("Actors", "Filth", "", "");
+            var filthOn = PluginFixture.Config.Bind("Enemies", "Filth", true, "");
+            var actor = PluginFixture.Config.Bind("Actors", "Filth", "", "");
             try
             {
                 Plugin.Enabled.Value = false;
@@ -93,7 +90,7 @@ namespace UltraVox.Tests
             thread.Start("not ours");
             thread.Join();
 
-            string log = File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "UltraVox.log"));
+            string log = File.ReadAllText(PluginFixture.LogFile);
             Assert.Contains("Unity Error: Coroutine couldn't be started because the game object 'V2' is inactive!", log);
             Assert.Equal(2, log.Split("V2 appears failed (further identical errors are not logged): System.NullReferenceException").Length);
             Assert.Single(Lines("V2 appears failed"));

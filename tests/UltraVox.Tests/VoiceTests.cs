@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -16,7 +15,7 @@ namespace UltraVox.Tests
 
         static string Cache => Path.Combine(Paths.CachePath, "UltraVox", typeof(Plugin).Assembly.ManifestModule.ModuleVersionId.ToString("N"), "Filth");
 
-        static ConfigEntry<string> Actor => Traverse.Create(Plugin.Instance).Property<ConfigFile>("Config").Value.Bind("Actors", "Filth", "", "");
+        static ConfigEntry<string> Actor => PluginFixture.Config.Bind("Actors", "Filth", "", "");
 
         static float At(string line) => float.Parse(line.Substring(6, 6));
 
@@ -37,7 +36,7 @@ namespace UltraVox.Tests
         {
             VoicedLevel();
             Assert.Single(Lines("Info: Scene: Level 1-1"));
-            Assert.Contains("Loaded 6 voice lines for Filth", File.ReadAllText(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "UltraVox.log")));
+            Assert.Contains("Loaded 6 voice lines for Filth", File.ReadAllText(PluginFixture.LogFile));
             Assert.Equal(6, Directory.GetFiles(Path.Combine(Cache, "Placeholder"), "*.wav").Length);
             Assert.False(Directory.Exists(Fixture.OldCache));
         }
