@@ -1,11 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
-using Logger = BepInEx.Logging.Logger;
-using UnityEngine;
 
 namespace UltraVox
 {
