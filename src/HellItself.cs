@@ -64,7 +64,7 @@ namespace UltraVox
 
             // a throwaway voice source: clue logging and subtitles come from EnemyVoice
             var go = new GameObject("UltraVox Hell Itself");
-            var voice = EnemyVoice.ForStandIn(go, Name, null);
+            var voice = EnemyVoice.ForStandIn(go, Name);
             Object.Destroy(voice.gameObject, 30);
             voice.Report("Clue", clue);
             voice.SayOutsideGame(evt, subtitle);

@@ -14,7 +14,7 @@ namespace UltraVox
         static IEnumerable<MethodBase> TargetMethods()
         {
             return new[] { "SlamDown", "SlamLeft", "SlamRight" }
-                .Select(name => (MethodBase)AccessTools.Method(typeof(MinosArm), name));
+                .Select(name => AccessTools.Method(typeof(MinosArm), name));
         }
 
         static void Postfix(MinosArm __instance)

@@ -101,7 +101,7 @@ namespace UltraVox
                 if (__instance.secondEncounter)
                 {
                     // Recorded so the 4-4 activation clues keep logging after the fight.
-                    SpecialMoments.FirstTime($"V2 4-4 beaten");
+                    SpecialMoments.FirstTime("V2 4-4 beaten");
                     voice.Say("Defeated");
                     Plugin.Instance.StartCoroutine(Splatter(voice, __instance.transform.position));
                 }

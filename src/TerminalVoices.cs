@@ -349,7 +349,7 @@ namespace UltraVox
         }
     }
 
-    [HarmonyPatch(typeof(UnityEngine.UI.Button), "Press")]
+    [HarmonyPatch(typeof(Button), "Press")]
     static class UiButtonClicked
     {
         static void Postfix(Button __instance)
