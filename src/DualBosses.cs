@@ -59,16 +59,16 @@ internal static class DualBosses
         }
     }
 
-	// by the quoted name on the boss health bar, or the end of the object's name
+    // by the quoted name on the boss health bar, or the end of the object's name
     static Boss Identify(EnemyIdentifier eid)
     {
         BossHealthBar bar = eid.GetComponent<BossHealthBar>();
         // A missing bar or name becomes "", which holds no quoted key, so the object's name
         // decides.
-        string named = bar != null && bar.bossName != null ? bar.bossName.ToUpperInvariant() : "";
-        string ns = eid.name.ToUpperInvariant();
+        string barName = bar != null && bar.bossName != null ? bar.bossName.ToUpperInvariant() : "";
+        string objectName = eid.name.ToUpperInvariant();
         foreach (KeyValuePair<string, Boss> kv in Named)
-            if (named.Contains("\"" + kv.Key + "\"") || ns.EndsWith(" " + kv.Key))
+            if (barName.Contains("\"" + kv.Key + "\"") || objectName.EndsWith(" " + kv.Key))
                 return kv.Value;
         return null;
     }

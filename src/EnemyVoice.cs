@@ -113,8 +113,8 @@ namespace UltraVox
             // Setup opens the spawn-first window at once, so other lines wait up to 5 s even
             // before QueueSpawnLine is called.
             spawnFirstUntil = standIn ? -1f : Time.time + SpawnFirstLimit;
-            var duckOwn = transform.Find(SourceName);   // a reused component keeps its voice child
-            source = duckOwn != null ? duckOwn.GetComponent<AudioSource>() : null;
+            var voiceChild = transform.Find(SourceName);   // a reused component keeps its voice child
+            source = voiceChild != null ? voiceChild.GetComponent<AudioSource>() : null;
             ScheduleChatter();
             VoiceBank.Request(enemyName);
             Report("Voice", "set up on '" + gameObject.name + "'" + (standIn ? " (stand-in)" : "") + (silentReason != null ? " (silent: " + silentReason + ")" : ""));
@@ -253,7 +253,7 @@ namespace UltraVox
             }
             // Routine calls come every frame while they wait, so their skips are not logged.
             if (why != null) { if (!routine) Report(evt, "skipped: " + why); return false; }
-            AudioSource out_;
+            AudioSource output;
             if (cutOff)
             {
                 // One voice at a time: whichever of this type's voices is talking stops
@@ -266,16 +266,16 @@ namespace UltraVox
             {
                 // A detached source is not reused, so the previous line is stopped by hand
                 if (speaking != null) speaking.Stop();
-                out_ = Detached(line);
+                output = Detached(line);
             }
             else
             {
                 // Created on first use and named SourceName, so ducking skips it and a reused
                 // component finds it again in Setup.
                 if (source == null) source = CreateSource(transform, IsOmniscient);
-                out_ = source;
+                output = source;
             }
-            Play(out_, line);
+            Play(output, line);
             // Any played line pushes the next chatter back.
             Report(evt, "played " + line.Clip.name);
             ScheduleChatter();

@@ -60,11 +60,11 @@ namespace UltraVox
                 }
                 else
                 {
-                    bool norestarts = MonoSingleton<StatsManager>.Instance.restarts == restartsWhenFled;
+                    bool noRestarts = MonoSingleton<StatsManager>.Instance.restarts == restartsWhenFled;
                     // Phase2 needs an earlier flight, no restart since then, and no earlier
                     // Phase2. FirstTime comes last in the condition so it only records the moment
                     // when the other two checks pass.
-                    var variant = SpecialMoments.Happened(moment + " fled") && norestarts
+                    var variant = SpecialMoments.Happened(moment + " fled") && noRestarts
                                   && SpecialMoments.FirstTime(moment + " phase 2")
                                       ? "Phase2"
                                       : "Respawn";

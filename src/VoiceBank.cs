@@ -109,11 +109,11 @@ namespace UltraVox
                         lines.Sort(delegate (Line a, Line b) { return TakeNumber(a).CompareTo(TakeNumber(b)); });
                         foreach (Line line in lines)
                         {
-                            string tsv;
+                            string text;
                             // Subtitles are keyed by file stem (Idle_3.ogg gives Idle_3) and are
                             // shared by all actors of the enemy.
-                            if (sub != null && sub.TryGetValue(Path.GetFileNameWithoutExtension(ShortName(line.Resource)), out tsv))
-                                line.Subtitle = tsv;
+                            if (sub != null && sub.TryGetValue(Path.GetFileNameWithoutExtension(ShortName(line.Resource)), out text))
+                                line.Subtitle = text;
                         }
                     }
             }
