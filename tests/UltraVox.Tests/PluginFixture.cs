@@ -54,10 +54,6 @@ namespace UltraVox.Tests
             lock (Lines)
                 Lines.Add(line);
         }
-
-        public void Dispose()
-        {
-        }
     }
 
     [CollectionDefinition("Plugin")]
